@@ -306,10 +306,7 @@ namespace FuelHost
         protected void Tell(object what)
         {
             Log.Information("{Service}: {@What}", GetType().Name, what);
-            lock (Told)
-            {
-                Told.Add(what);
-            }
+            Told.Add(what);
         }
     }
 
