@@ -35,7 +35,7 @@ namespace Launcher.Tests
 
         public void Dispose()
         {
-            foreach (var game in Games(_dir))
+            foreach (var game in Games())
             {
                 game.Kill();
             }
@@ -83,15 +83,15 @@ namespace Launcher.Tests
         }
 
         /// <summary>
-        /// The running games under a folder, with their command lines.
+        /// The processes running a game file under this test's folder.
         /// </summary>
-        private static List<Process> Games(string under)
+        private List<Process> Games()
         {
             return Process.GetProcesses().Where(p =>
             {
                 try
                 {
-                    return p.MainModule?.FileName.StartsWith(under) == true;
+                    return p.MainModule?.FileName.StartsWith(_dir) == true;
                 }
                 catch (Exception)
                 {
@@ -116,7 +116,7 @@ namespace Launcher.Tests
             Assert.Equal(ELaunchProductResult.Success, await host.Launcher.LaunchProduct(Puzzle, new[] { "0.5" }, productArgsOnly, false));
 
             Assert.True(host.Launcher.IsRunning(Puzzle));
-            Assert.Equal(Path.Combine(_gameDir, "game") + args, CommandLine(Games(_dir).Single()));
+            Assert.Equal(Path.Combine(_gameDir, "game") + args, CommandLine(Games().Single()));
             Assert.Single(host.Sessions.Stored);
             for (var i = 0; i < 100 && host.Launcher.IsRunning(Puzzle); i++)
             {
@@ -134,11 +134,11 @@ namespace Launcher.Tests
             Assert.True(host.Launcher.IsRunning(Puzzle));
             Assert.False(host.Launcher.IsRunning(new ProductId("p9")));
 
-            Process.Start("kill", $"-STOP {Games(_dir).Single().Id}").WaitForExit();
+            Process.Start("kill", $"-STOP {Games().Single().Id}").WaitForExit();
             Assert.True(host.Launcher.IsRunning(Puzzle));
             Config("{\"Main\":{\"Command\":\"game\"},\"Flags\":[\"kill_if_suspended\"]}");
             Assert.False(host.Launcher.IsRunning(Puzzle));
-            Assert.Empty(Games(_dir));
+            Assert.Empty(Games());
             Assert.False(host.Launcher.IsRunning(Puzzle));
         }
 
@@ -241,7 +241,7 @@ namespace Launcher.Tests
             Assert.Equal(expected, await host.Launcher.LaunchProduct(Puzzle, null, false, true));
 
             Assert.Empty(failures);
-            Assert.Equal(expected == ELaunchProductResult.Success, Games(_dir).Count == 1);
+            Assert.Equal(expected == ELaunchProductResult.Success, Games().Count == 1);
         }
 
         [Theory]
@@ -256,7 +256,7 @@ namespace Launcher.Tests
 
             await host.Launcher.LaunchProduct(Puzzle, null, false, false, MakeGame("dev", GameConfig));
 
-            Assert.Equal(Path.Combine(_dir, folder, "game"), Games(_dir).Single().MainModule.FileName);
+            Assert.Equal(Path.Combine(_dir, folder, "game"), Games().Single().MainModule.FileName);
             Assert.Equal(version, host.Sessions.Stored.Values.Single().ProductVersionId);
         }
 
