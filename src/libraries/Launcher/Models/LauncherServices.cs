@@ -245,7 +245,7 @@ namespace Amazon.Fuel.Plugin.Launcher.Models {
             }
             else
             {
-                Log.Error($"Launch for {productId} result '{result}'");
+                Log.Error(logMsg);
                 _msg.Publish(new MessageLaunchProductFailed(this, result, productId, _shortcutManager.ShortcutName()));
             }
             return result;
